@@ -1,0 +1,38 @@
+using System;
+using Evritra.VantageService.Utilities;
+
+namespace PreloadAddins.ConfigService.Algorithm.Roll
+{
+    /// <summary>
+    /// Random draws over Dice slots.
+    /// </summary>
+    public static class DiceBox
+    {
+        private const string Na = "N/A";
+
+        public static string Roll(Dice cfg)
+        {
+            // A new time-seeded Random on each call can give the same value for calls made close
+            // together.
+            var rdm = new Random();
+            var r = rdm.Next(cfg.TotalAmount);
+            var result = cfg.ChoiceArray[r];
+            LogUtil.Logger.Info($"Roll Result for {cfg} is {result}");
+            return result;
+        }
+
+        /// <summary>
+        /// Returns true with probability (old-new)/old when a share shrinks, and false when it
+        /// stays the same or grows.
+        /// </summary>
+        public static bool ShouldIUpdate(int oldPercentage, int newPercentage)
+        {
+            if (newPercentage >= oldPercentage)
+                return false;
+            var dice = new Dice(oldPercentage);
+            dice.AddChoice(Na, newPercentage);
+            var r = new Random().Next(dice.TotalAmount);
+            return !string.Equals(dice.ChoiceArray[r], Na);
+        }
+    }
+}
