@@ -77,6 +77,12 @@ namespace PreloadAddins
                 path = string.Format(@"{0}\{1}", assembly.CultureInfo, path);
             }
 
+            // A dependency already loaded from resources is handed back (e.g. JsonLogic.Net asks
+            // for an older Newtonsoft.Json), so the process never holds two copies of one assembly.
+            var loaded = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(it => it.GetName().Name == assembly.Name && it.GetName().CultureInfo.Equals(assembly.CultureInfo));
+            if (loaded != null)
+                return loaded;
+
             using (var stream = executingAssembly.GetManifestResourceStream(path))
             {
                 if (stream == null)

@@ -11,6 +11,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using File = System.IO.File;
+using FileSystemUtil = Evritra.VantageService.Utilities.FileSystemUtil;
 
 namespace PreloadAddins.ConfigService
 {
@@ -28,7 +29,7 @@ namespace PreloadAddins.ConfigService
         /// </summary>
         private const int EightHours = 8 * 3600 * 1000;
         private const int TenMinutes = 10 * 60 * 1000;
-        private static readonly string CacheConfigLocation = VantageConfigUtil.ConfigurationRoot + @"\SystemData\ConfigService\ConfigCache.json";
+        private static string CacheConfigLocation => VantageConfigUtil.ConfigurationRoot + @"\SystemData\ConfigService\ConfigCache.json";
         /// <summary>
         /// Not read anywhere in the shown code.
         /// </summary>

@@ -6,6 +6,7 @@ using PreloadAddins.ConfigService.Algorithm.Roll;
 using PreloadAddins.ConfigService.Entity;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.DeviceInformation;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace PreloadAddins.ConfigService.Algorithm
 {

@@ -1,5 +1,6 @@
 using System;
 using Evritra.VantageService.Utilities;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace PreloadAddins.ConfigService.Algorithm.Roll
 {

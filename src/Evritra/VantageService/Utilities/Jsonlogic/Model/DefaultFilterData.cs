@@ -1,0 +1,6 @@
+namespace Evritra.VantageService.Utilities.Jsonlogic.Model
+{
+    public class DefaultFilterData : IEvritraFilterDataProvidor
+    {
+    }
+}
