@@ -125,8 +125,8 @@ namespace PreloadAddins
         }
 
         /// <summary>
-        /// Runs on a background task that is not awaited, so deletion can race the catalog
-        /// registration and install that follow, and may not finish before Main returns.
+        /// Runs on a background task that is waited for, so deletion is finished before the catalog
+        /// registration and install that follow.
         /// </summary>
         private static void RemoveFilteredAddins(string[] applicableAddins)
         {
@@ -156,7 +156,7 @@ namespace PreloadAddins
                 {
                     Logger.Warn(ex.Message);
                 }
-            });
+            }).Wait();
         }
 
         /// <summary>

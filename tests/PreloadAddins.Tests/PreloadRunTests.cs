@@ -20,8 +20,7 @@ namespace PreloadAddins.Tests
 
         /// <summary>
         /// An add-in folder with its manifest, an old and a current version folder, the catalog and an
-        /// installer that takes a second, as real ones do, then writes the previous version it is given
-        /// to "name.installed". (Stale add-ins are deleted on a task that Main does not wait for.)
+        /// installer that writes the previous version it is given to "name.installed".
         /// </summary>
         private void LayOutAddin(string name, string oldVersion, string version, bool withCatalog = true)
         {
@@ -33,7 +32,7 @@ namespace PreloadAddins.Tests
 
             var compiled = new CSharpCodeProvider().CompileAssemblyFromSource(
                 new CompilerParameters { OutputAssembly = Path.Combine(_programData, name + ".Installer.dll") },
-                "public class Installer { public void Install(string previous) { System.Threading.Thread.Sleep(1000); System.IO.File.WriteAllText(" +
+                "public class Installer { public void Install(string previous) { System.IO.File.WriteAllText(" +
                 $"System.Environment.GetEnvironmentVariable(\"ProgramData\") + \"/{name}.installed\", previous ?? \"none\"); }} }}");
             Assert.False(compiled.Errors.HasErrors);
             File.Copy(compiled.PathToAssembly, Path.Combine(current, "AddinInstaller.dll"));
@@ -96,6 +95,8 @@ namespace PreloadAddins.Tests
             var output = Run();
 
             Assert.Contains("applicableAddins is AddinA AddinB", output);
+            // Stale add-ins are deleted before the catalogs are registered.
+            Assert.DoesNotContain("AddinOld", output.Substring(output.IndexOf("Add AddinA catalogfile sucess!")));
             Assert.Equal("1.0", File.ReadAllText(Path.Combine(_programData, "AddinA.installed")));
             Assert.Equal("2.0", File.ReadAllText(Path.Combine(_programData, "AddinB.installed")));
             Assert.False(Exists("AddinC.installed"));
