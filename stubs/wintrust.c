@@ -102,7 +102,7 @@ int CryptCATAdminReleaseContext(void *handle, uint32_t flags)
 }
 
 /* Returns the catalog's stored path as its info handle, or NULL when the file cannot be copied. */
-void *CryptCATAdminAddCatalog(void *handle, const uint16_t *file, const uint16_t *base, int64_t flags)
+void *CryptCATAdminAddCatalog(void *handle, const uint16_t *file, const uint16_t *base, uint32_t flags)
 {
     char source[4096], name[1024], target[8192], buffer[65536];
     if (handle == NULL || file == NULL || base == NULL)

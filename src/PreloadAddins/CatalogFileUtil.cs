@@ -27,7 +27,7 @@ namespace PreloadAddins
 
             // pass catalog file  in strFile
             [DllImport(WintrustDll, CharSet = CharSet.Unicode, SetLastError = true, EntryPoint = "CryptCATAdminAddCatalog")]
-            public static extern IntPtr CryptCATAdminAddCatalog([In] IntPtr catAdminHandle, [In, MarshalAs(UnmanagedType.LPWStr)] string strFile, [In, MarshalAs(UnmanagedType.LPWStr)] string strBase, [In] long flags);
+            public static extern IntPtr CryptCATAdminAddCatalog([In] IntPtr catAdminHandle, [In, MarshalAs(UnmanagedType.LPWStr)] string strFile, [In, MarshalAs(UnmanagedType.LPWStr)] string strBase, [In] int flags);
 
             // pass catalog file file name in strFile
             [DllImport(WintrustDll, CharSet = CharSet.Unicode, SetLastError = true, EntryPoint = "CryptCATAdminRemoveCatalog")]

@@ -109,7 +109,7 @@ namespace PreloadAddins.Tests
         {
             TestMachine.SetLocalMachineValue(@"SOFTWARE\Evritra\VantageService\AddinFilters", "ExtraHidden", "{\"==\": [{\"var\": \"Locale\"}, \"en-us\"]}");
             TestMachine.SetLocalMachineValue(@"SOFTWARE\Evritra\VantageService\AddinFilters", "ExtraShown", "{\"==\": [{\"var\": \"Locale\"}, \"*\"]}");
-            TestMachine.SetLocalMachineValue(@"SOFTWARE\Policies\Evritra\VantageService", "disabledAddins", "AddinC");
+            TestMachine.SetLocalMachineValue(@"SOFTWARE\Policies\Evritra\VantageService", "disabledAddins", "AddinC, AddinD");
             var programData = TestMachine.NewProgramData();
             WriteCache(programData, new VantageConfigCache
             {
@@ -119,12 +119,49 @@ namespace PreloadAddins.Tests
                     Addin("Broken", "1.0:100", "{\"==\": [") +
                     Addin("ExtraHidden", "1.0:100") +
                     Addin("ExtraShown", "1.0:100") +
-                    Addin("AddinC", "1.0:100"), "")
+                    Addin("AddinC", "1.0:100") +
+                    Addin("AddinD", "1.0:100") +
+                    Addin("Addin", "1.0:100"), "")
             });
 
-            Assert.Equal("Shown=1.0 ExtraShown=1.0 |  |  | ", RunService());
+            // "Addin" is part of a listed name but not listed itself, so it is delivered.
+            Assert.Equal("Shown=1.0 ExtraShown=1.0 Addin=1.0 |  |  | ", RunService());
             // Filtered add-ins get no choice; a disabled one keeps its choice but is not delivered.
-            Assert.Equal(new[] { "AddinC", "ExtraShown", "Shown" }, ReadCache(programData).Subscription.Keys.OrderBy(it => it));
+            Assert.Equal(new[] { "Addin", "AddinC", "AddinD", "ExtraShown", "Shown" }, ReadCache(programData).Subscription.Keys.OrderBy(it => it));
+        }
+
+        [Fact]
+        public void APickInTheShareNoChoiceCoversDeliversThatAddinOnly()
+        {
+            var programData = TestMachine.NewProgramData();
+            WriteCache(programData, new VantageConfigCache
+            {
+                Cache = Config(Addin("AddinA", "1.0:100") + Addin("AddinHalf", "1.0:50"), ""),
+                Subscription = new Dictionary<string, string> { ["AddinA"] = "1.0", ["AddinHalf"] = null },
+            });
+
+            Assert.Equal("AddinA=1.0 |  |  | ", RunService());
+            Assert.Null(ReadCache(programData).Subscription["AddinHalf"]);
+        }
+
+        [Fact]
+        public void NullChoiceListsKeepTheStoredPickAndDeliverNothing()
+        {
+            var components = new Dictionary<string, AbRollOutComponent>
+            {
+                ["Evritra Vantage Service"] = new AbRollOutComponent { Name = "Evritra Vantage Service" },
+                ["AddinNone"] = new AbRollOutComponent { Name = "AddinNone" },
+            };
+            var picks = new Dictionary<string, string> { ["Evritra Vantage Service"] = "1.0", ["AddinNone"] = "1.0" };
+            components.UpdateRoll(components, picks);
+            Assert.Equal(new[] { "1.0", "1.0" }, picks.Values);
+            Assert.Null(components.GetService("1.0"));
+            Assert.Null(components.GetAddin("AddinNone", "1.0"));
+
+            var settings = new Dictionary<string, Setting> { ["Empty"] = new Setting { Key = "Empty" } };
+            var values = new Dictionary<string, string> { ["Empty"] = "x" };
+            settings.UpdateRoll(settings, values);
+            Assert.Equal("x", values["Empty"]);
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Evritra.VantageService.Utilities.Addin;
@@ -81,10 +82,11 @@ namespace PreloadAddins.ConfigService.Algorithm
                 return null;
             if (!subscriptions.TryGetValue("Evritra Vantage Service", out var rollOutComponent))
                 return null;
+            // A null pick fell in the share no choice covers, so no service is delivered.
+            if (chosenVersion == null) return null;
             var choices = rollOutComponent.GetVersionChoices();
-            // GetVersionChoices returns null when Choices is null, so Any() would throw there;
-            // only an empty list takes this branch.
-            if (!choices.Any()) return null;
+            // A null or empty choice list gives no service.
+            if (!choices?.Any() ?? true) return null;
             // An unknown or stale chosen version falls back to the first listed choice.
             if (!choices.TryGetValue(chosenVersion, out var versionChoice))
                 versionChoice = choices.First().Value;
@@ -108,8 +110,10 @@ namespace PreloadAddins.ConfigService.Algorithm
             // delivered.
             if (AddinIsDisabled(name))
                 return null;
+            // A null pick fell in the share no choice covers, so the add-in is not delivered.
+            if (chosenVersion == null) return null;
             var choices = component.GetVersionChoices();
-            if (!choices.Any()) return null;
+            if (!choices?.Any() ?? true) return null;
             if (!choices.TryGetValue(chosenVersion, out var versionChoice))
                 versionChoice = choices.First().Value;
 
@@ -129,9 +133,9 @@ namespace PreloadAddins.ConfigService.Algorithm
         {
             var setting = PolicyAgent.GetSetting("disabledAddins");
 
-            // This is a substring match on the setting text, so a name contained in another listed
-            // name also matches.
-            return setting != null && setting.Contains(name);
+            // The setting lists names separated by commas, semicolons or spaces; a name matches only
+            // a whole listed name.
+            return setting != null && setting.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries).Contains(name);
         }
 
 
@@ -174,8 +178,9 @@ namespace PreloadAddins.ConfigService.Algorithm
         {
             // Example: with shares 60 and 40, a pick of the second choice leaves 40 and is valid;
             // an unknown pick subtracts everything, leaving 0, and is invalid.
+            // A null list counts as an empty one.
             var rest = 100; //部署百分比
-            foreach (var choice in validChoices)
+            foreach (var choice in validChoices ?? new List<VersionChoice>())
             {
                 if (choice.Version == currentChoice)
                     break;

@@ -70,8 +70,9 @@ namespace PreloadAddins.ConfigService.Algorithm
         /// </summary>
         private static bool IsValidChoice(string currentChoice, List<SettingValue> validChoices)
         {
+            // A null list counts as an empty one.
             var rest = 100; //部署百分比
-            foreach (var choice in validChoices)
+            foreach (var choice in validChoices ?? new List<SettingValue>())
             {
                 if (choice.Value == currentChoice)
                     break;

@@ -174,9 +174,9 @@ namespace Evritra.Vantage.SetupUtility.Utilities
 
                 using (var psl = new ProcessLauncher())
                 {
-                    // sc expects no space before "=" in these options, and binPath is quoted to
-                    // allow spaces in the service file path.
-                    var proc = psl.LaunchProcess(GetScPath(), $"create {svcName} binPath=\"{svcFile}\" start=auto DisplayName={svcName} type=own", false);
+                    // sc expects each option as "name= value", with no space before "=" and one
+                    // after it, and binPath is quoted to allow spaces in the service file path.
+                    var proc = psl.LaunchProcess(GetScPath(), $"create {svcName} binPath= \"{svcFile}\" start= auto DisplayName= {svcName} type= own", false);
                     proc?.WaitForExit();
                     if (proc?.ExitCode == 0)
                     {
@@ -196,12 +196,23 @@ namespace Evritra.Vantage.SetupUtility.Utilities
         {
             try
             {
-                var process = Process.GetProcessesByName("EvritraVantageService").FirstOrDefault();
+                var processes = Process.GetProcessesByName("EvritraVantageService");
+                var process = processes.FirstOrDefault();
                 // Waits up to 5 seconds for the first process found with this name, then kills it;
-                // only that one process is handled.
-                if (process?.WaitForExit(5000) == false)
+                // only that one process is handled, and every one found is disposed.
+                try
                 {
-                    process.Kill();
+                    if (process?.WaitForExit(5000) == false)
+                    {
+                        process.Kill();
+                    }
+                }
+                finally
+                {
+                    foreach (var p in processes)
+                    {
+                        p.Dispose();
+                    }
                 }
             }
             catch (Exception e)

@@ -21,6 +21,8 @@ namespace PreloadAddins.ConfigService.Algorithm.Diff
             {
                 var allInserted = new GeneralDiff();
                 allInserted.Inserted.AddRange(newConfig.Keys.ToList());
+                if (currentKeys != null)
+                    allInserted.Removed.AddRange(currentKeys.Where(key => !newConfig.ContainsKey(key)));
                 return allInserted;
             }
             var result = new GeneralDiff();

@@ -10,13 +10,13 @@ namespace PreloadAddins.ConfigService.Algorithm.Roll
     public static class DiceBox
     {
         private const string Na = "N/A";
+        // One Random for every draw: time-seeded ones made close together would give the same
+        // values.
+        private static readonly Random Rdm = new Random();
 
         public static string Roll(Dice cfg)
         {
-            // A new time-seeded Random on each call can give the same value for calls made close
-            // together.
-            var rdm = new Random();
-            var r = rdm.Next(cfg.TotalAmount);
+            var r = Rdm.Next(cfg.TotalAmount);
             var result = cfg.ChoiceArray[r];
             LogUtil.Logger.Info($"Roll Result for {cfg} is {result}");
             return result;
@@ -32,7 +32,7 @@ namespace PreloadAddins.ConfigService.Algorithm.Roll
                 return false;
             var dice = new Dice(oldPercentage);
             dice.AddChoice(Na, newPercentage);
-            var r = new Random().Next(dice.TotalAmount);
+            var r = Rdm.Next(dice.TotalAmount);
             return !string.Equals(dice.ChoiceArray[r], Na);
         }
     }
