@@ -7,7 +7,7 @@ using Xunit;
 namespace PreloadAddins.Tests
 {
     /// <summary>
-    /// Job 8: AddinInstall against the AddinManifest.xml installed under the add-in root.
+    /// AddinInstall against the AddinManifest.xml installed under the add-in root.
     /// </summary>
     public class AddinInstallTests
     {

@@ -10,7 +10,7 @@ using Xunit;
 namespace PreloadAddins.Tests
 {
     /// <summary>
-    /// Jobs 2 and 3: VantageConfigService.Instance on a ConfigCache.json the test writes, each run in
+    /// VantageConfigService.Instance on a ConfigCache.json the test writes, each run in
     /// a new AppDomain as the program's own run would be.
     /// </summary>
     public class ConfigServiceTests

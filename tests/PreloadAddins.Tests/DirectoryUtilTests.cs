@@ -5,7 +5,7 @@ using Xunit;
 namespace PreloadAddins.Tests
 {
     /// <summary>
-    /// Job 9: DirectoryUtil on trees the test makes.
+    /// DirectoryUtil on trees the test makes.
     /// </summary>
     public class DirectoryUtilTests
     {

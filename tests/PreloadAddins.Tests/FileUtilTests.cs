@@ -6,7 +6,7 @@ using Xunit;
 namespace PreloadAddins.Tests
 {
     /// <summary>
-    /// Job 10: FileUtil on files the test makes.
+    /// FileUtil on files the test makes.
     /// </summary>
     public class FileUtilTests
     {

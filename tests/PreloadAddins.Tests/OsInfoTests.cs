@@ -6,7 +6,7 @@ using Xunit;
 namespace PreloadAddins.Tests
 {
     /// <summary>
-    /// Job 11: OsInfo reads its values once, so each case runs in a new AppDomain, on registry values
+    /// OsInfo reads its values once, so each case runs in a new AppDomain, on registry values
     /// written before and the preferred language in LANGUAGE (the GlobalizationPreferences stand-in).
     /// </summary>
     public class OsInfoTests

@@ -9,7 +9,7 @@ using Xunit;
 namespace PreloadAddins.Tests
 {
     /// <summary>
-    /// Jobs 1 and 4 to 7: PreloadAddins.exe started as the README starts it, from a folder that
+    /// PreloadAddins.exe started as the README starts it, from a folder that
     /// holds only the exe and the wintrust stand-in, so its dependencies come from its resources.
     /// </summary>
     public class PreloadRunTests

@@ -4,7 +4,7 @@ using Xunit;
 namespace PreloadAddins.Tests
 {
     /// <summary>
-    /// Job 12: ServiceUtil.GetServicePath on the service's registry key.
+    /// ServiceUtil.GetServicePath on the service's registry key.
     /// </summary>
     public class ServiceUtilTests
     {
