@@ -29,10 +29,10 @@ namespace PreloadAddins
         /// Each add-in runs on its own background thread; each join waits at most 30 seconds, so
         /// unfinished installers may be cut off when the process ends.
         /// </summary>
-        public static void Execute(string[] args)
+        public static void Execute(string[] addins)
         {
-            var threads = new List<Thread>(args.Length);
-            foreach (var addin in args)
+            var threads = new List<Thread>(addins.Length);
+            foreach (var addin in addins)
             {
                 var thread = new Thread(() =>
                 {

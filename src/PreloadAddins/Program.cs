@@ -30,21 +30,20 @@ namespace PreloadAddins
         /// </summary>
         private static void InstallCatfile(List<string> addinList)
         {
-            foreach (var Addin in addinList)
+            foreach (var addin in addinList)
             {
                 try
                 {
                     // The manifest gives the version folder the catalog lives in, e.g. AddinA with
                     // version 1.2 reads AddinA\1.2\AddinA.cat under the add-in root.
-                    var manifest = AddinManifest.FromXml(File.ReadAllText(VantageConfigUtil.AddinRootFolder + "\\" + Addin + "\\AddinManifest.xml", Encoding.UTF8));
-                    string CatalogFile = VantageConfigUtil.AddinRootFolder + "\\\\" + Addin + "\\\\" + manifest.Version + "\\\\" + Addin + ".cat";
-                    if (!File.Exists(CatalogFile))
-                    { Logger.Trace(Addin + " catalogfile " + CatalogFile + " not exist!"); continue; }
+                    var manifest = AddinManifest.FromXml(File.ReadAllText(VantageConfigUtil.AddinRootFolder + "\\" + addin + "\\AddinManifest.xml", Encoding.UTF8));
+                    string catalogFile = VantageConfigUtil.AddinRootFolder + "\\\\" + addin + "\\\\" + manifest.Version + "\\\\" + addin + ".cat";
+                    if (!File.Exists(catalogFile))
+                    { Logger.Trace(addin + " catalogfile " + catalogFile + " not exist!"); continue; }
                     // Stored under the bare file name, so two add-ins can only collide if their
                     // names match.
-                    string CatalogFileName = Addin + ".cat";
-                    var task = CatalogFileUtil.AddCatalog(CatalogFile, CatalogFileName) ? "Add " + Addin + " catalogfile sucess!" : "Add " + Addin + " catalogfile unsucess!";
-                    Logger.Trace(task);
+                    string catalogFileName = addin + ".cat";
+                    Logger.Trace(CatalogFileUtil.AddCatalog(catalogFile, catalogFileName) ? "Add " + addin + " catalogfile sucess!" : "Add " + addin + " catalogfile unsucess!");
                 }
                 catch (Exception ex)
                 {
@@ -112,11 +111,11 @@ namespace PreloadAddins
                 DirectoryUtil.TryDeleteDirectory(localAddinDataPath + "\\" + addin);
             }
         }
-        private static void DeleteAll(string[] args)
+        private static void DeleteAll(string[] addins)
         {
             try
             {
-                RemoveAddinFiles(args);
+                RemoveAddinFiles(addins);
             }
             catch (Exception ex)
             {
