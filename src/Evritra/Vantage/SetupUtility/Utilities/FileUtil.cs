@@ -44,12 +44,12 @@ namespace Evritra.Vantage.SetupUtility.Utilities
             {
                 if (File.Exists(src))
                 {
-                    var target_f = new FileInfo(target);
-                    if (target_f.DirectoryName != null)
+                    var targetFile = new FileInfo(target);
+                    if (targetFile.DirectoryName != null)
                     {
                         // The target folder is created through SystemSecureFolder rather than
                         // Directory.CreateDirectory.
-                        SystemSecureFolder.CreateFolder(target_f.DirectoryName);
+                        SystemSecureFolder.CreateFolder(targetFile.DirectoryName);
                     }
 
                     File.Copy(src, target, true);
@@ -89,10 +89,10 @@ namespace Evritra.Vantage.SetupUtility.Utilities
                     return false;
                 }
 
-                var target_f = new FileInfo(target);
-                if (target_f.DirectoryName != null)
+                var targetFile = new FileInfo(target);
+                if (targetFile.DirectoryName != null)
                 {
-                    SystemSecureFolder.CreateFolder(target_f.DirectoryName);
+                    SystemSecureFolder.CreateFolder(targetFile.DirectoryName);
                 }
 
                 File.Copy(src, target, true);

@@ -74,11 +74,11 @@ namespace Evritra.Vantage.SetupUtility.Utilities
             var language = CultureInfo.CurrentUICulture.Name;
 
             // The first Windows user-profile language takes priority over the thread UI culture.
-            var folderLanguageOverride = GlobalizationPreferences.Languages.FirstOrDefault();
+            var userProfileLanguage = GlobalizationPreferences.Languages.FirstOrDefault();
 
-            if (folderLanguageOverride != null)
+            if (userProfileLanguage != null)
             {
-                language = new CultureInfo(folderLanguageOverride).Name;
+                language = new CultureInfo(userProfileLanguage).Name;
             }
 
             if (string.IsNullOrEmpty(language))

@@ -54,7 +54,7 @@ namespace Evritra.Vantage.SetupUtility.Utilities
                 // Running state.
                 if (serviceName.Equals("EvritraVantageService"))
                 {
-                    ret = PinService();
+                    ret = PingService();
                 }
             }
             catch (Exception e)
@@ -221,7 +221,7 @@ namespace Evritra.Vantage.SetupUtility.Utilities
             }
         }
 
-        private static bool PinService()
+        private static bool PingService()
         {
             // Pings every 500 ms for up to 30 seconds and returns true on the first successful
             // ping.
