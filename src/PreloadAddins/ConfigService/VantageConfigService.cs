@@ -31,7 +31,7 @@ namespace PreloadAddins.ConfigService
         private const int TenMinutes = 10 * 60 * 1000;
         private static string CacheConfigLocation => VantageConfigUtil.ConfigurationRoot + @"\SystemData\ConfigService\ConfigCache.json";
         /// <summary>
-        /// Not read anywhere in the shown code.
+        /// Nothing waits on it; it is only disposed.
         /// </summary>
         private readonly AutoResetEvent _updateEvent = new AutoResetEvent(true);
         private readonly bool _exit;

@@ -12,13 +12,13 @@ namespace PreloadAddins.ConfigService.Algorithm.Roll
         private const string Na = "N/A";
         // One Random for every draw: time-seeded ones made close together would give the same
         // values.
-        private static readonly Random Rdm = new Random();
+        private static readonly Random Randomizer = new Random();
 
-        public static string Roll(Dice cfg)
+        public static string Roll(Dice dice)
         {
-            var r = Rdm.Next(cfg.TotalAmount);
-            var result = cfg.ChoiceArray[r];
-            LogUtil.Logger.Info($"Roll Result for {cfg} is {result}");
+            var r = Randomizer.Next(dice.TotalAmount);
+            var result = dice.ChoiceArray[r];
+            LogUtil.Logger.Info($"Roll Result for {dice} is {result}");
             return result;
         }
 
@@ -32,7 +32,7 @@ namespace PreloadAddins.ConfigService.Algorithm.Roll
                 return false;
             var dice = new Dice(oldPercentage);
             dice.AddChoice(Na, newPercentage);
-            var r = Rdm.Next(dice.TotalAmount);
+            var r = Randomizer.Next(dice.TotalAmount);
             return !string.Equals(dice.ChoiceArray[r], Na);
         }
     }
