@@ -33,20 +33,15 @@ namespace PreloadAddins.Tests
             return $"<VantageConfig><Subscription><Addins>{addins}</Addins></Subscription>{rest}</VantageConfig>";
         }
 
-        private static string CacheFile(string programData)
-        {
-            return Path.Combine(programData, "Evritra/Vantage/SystemData/ConfigService/ConfigCache.json");
-        }
-
         private static void WriteCache(string programData, VantageConfigCache cache)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(CacheFile(programData)));
-            File.WriteAllText(CacheFile(programData), cache.ToIntentedJson());
+            Directory.CreateDirectory(Path.GetDirectoryName(TestMachine.CacheFile(programData)));
+            File.WriteAllText(TestMachine.CacheFile(programData), cache.ToIntentedJson());
         }
 
         private static VantageConfigCache ReadCache(string programData)
         {
-            return VantageConfigCache.FromJson(File.ReadAllText(CacheFile(programData)));
+            return VantageConfigCache.FromJson(File.ReadAllText(TestMachine.CacheFile(programData)));
         }
 
         /// <summary>

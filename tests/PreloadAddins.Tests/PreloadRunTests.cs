@@ -40,7 +40,7 @@ namespace PreloadAddins.Tests
 
         private void WriteCache(string json)
         {
-            var cacheFile = Path.Combine(_programData, "Evritra/Vantage/SystemData/ConfigService/ConfigCache.json");
+            var cacheFile = TestMachine.CacheFile(_programData);
             Directory.CreateDirectory(Path.GetDirectoryName(cacheFile));
             File.WriteAllText(cacheFile, json);
         }
@@ -108,7 +108,7 @@ namespace PreloadAddins.Tests
             Assert.False(Exists("home/Evritra/Vantage/AddinData/AddinOld"));
             Assert.False(Exists("Evritra/Vantage/Addins/AddinC"));
             Assert.True(Exists("Evritra/Vantage/Addins/AddinA/1.1/AddinInstaller.dll"));
-            var saved = VantageConfigCache.FromJson(File.ReadAllText(Path.Combine(_programData, "Evritra/Vantage/SystemData/ConfigService/ConfigCache.json")));
+            var saved = VantageConfigCache.FromJson(File.ReadAllText(TestMachine.CacheFile(_programData)));
             Assert.Equal("1.1", saved.Subscription["AddinA"]);
             Assert.Equal("2.1", saved.Subscription["AddinB"]);
         }

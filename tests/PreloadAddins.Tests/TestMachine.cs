@@ -32,6 +32,14 @@ namespace PreloadAddins.Tests
             return folder;
         }
 
+        /// <summary>
+        /// The cached rollout config under a ProgramData folder.
+        /// </summary>
+        public static string CacheFile(string programData)
+        {
+            return Path.Combine(programData, "Evritra/Vantage/SystemData/ConfigService/ConfigCache.json");
+        }
+
         public static void SetLocalMachineValue(string keyPath, string name, object value)
         {
             using (var key = Registry.LocalMachine.CreateSubKey(keyPath))
